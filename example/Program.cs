@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using C1.Silverlight.XapOptimizer.Analysis;
@@ -26,7 +27,16 @@ namespace Analysis.Example
                 return 1;
             }
 
-            var assemblies = args.Select(path => AssemblyDefinition.ReadAssembly(path)).ToList();
+            // The resolver searches the assemblies' folders, so that a type of one can be resolved
+            // from another, as the type converter lookup does.
+            var resolver = new DefaultAssemblyResolver();
+            foreach (var path in args)
+            {
+                resolver.AddSearchDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            }
+
+            var parameters = new ReaderParameters { AssemblyResolver = resolver };
+            var assemblies = args.Select(path => AssemblyDefinition.ReadAssembly(path, parameters)).ToList();
             var context = new DependencyAnalysisContext(assemblies);
 
             foreach (var assembly in assemblies)
