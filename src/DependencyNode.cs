@@ -28,7 +28,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
         /// <param name="to">The node that is used.</param>
         public static void Link(DependencyNode from, DependencyNode to)
         {
-            if ((object)from == null || (object)to == null || from.Dependencies.Contains(to))
+            if (from == null || to == null || from.Dependencies.Contains(to))
             {
                 return;
             }
