@@ -307,8 +307,11 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             }
 
             // Methods that create objects through reflection are collected into the context during
-            // the same walk. Nested types add theirs through the recursion below.
-            GetReflectionSources(type, context.ReflectionSources);
+            // the same walk. The outermost type collects those of its nested types too.
+            if (type.DeclaringType == null)
+            {
+                GetReflectionSources(type, context.ReflectionSources);
+            }
 
             for (var i = 0; i < type.NestedTypes.Count; i++)
             {
@@ -400,6 +403,11 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             {
                 var mth = type.Methods[i];
                 GetReflectionSources(mth, reflectionSources);
+            }
+
+            for (var i = 0; i < type.NestedTypes.Count; i++)
+            {
+                GetReflectionSources(type.NestedTypes[i], reflectionSources);
             }
         }
 

@@ -115,7 +115,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                 TypeDefinition classType = assembly.MainModule.GetType(classAttribute.Value);
                 if (classType != null) yield return classType;
             }
-            foreach (XElement element in xaml.Descendants())
+            foreach (XElement element in xaml.DescendantsAndSelf())
             {
                 TypeDefinition type = FindType(element.Name);
                 if (type != null)

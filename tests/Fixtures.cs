@@ -122,5 +122,13 @@ namespace Analysis.Tests.Fixtures
         {
             return new Tool();
         }
+
+        public class Worker
+        {
+            public object ByNestedType(Type type)
+            {
+                return Activator.CreateInstance(type);
+            }
+        }
     }
 }

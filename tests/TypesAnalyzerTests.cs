@@ -13,6 +13,8 @@ namespace Analysis.Tests
 
         internal static readonly AssemblyDefinition LibraryAssembly = AssemblyDefinition.ReadAssembly(typeof(TypesAnalyzer).Assembly.Location);
 
+        private static readonly string[] ReflectionSourceNames = { "ByActivator", "ByAssembly", "ByConstructor", "ByInvokeMember", "ByNestedType" };
+
         internal static DependencyAnalysisContext NewContext()
         {
             return new DependencyAnalysisContext(new[] { TestAssembly, LibraryAssembly });
@@ -48,7 +50,7 @@ namespace Analysis.Tests
 
             Assert.Contains("System.Activator", references);
             Assert.Contains("Xunit.FactAttribute", references);
-            Assert.Equal(new[] { "ByActivator", "ByAssembly", "ByConstructor", "ByInvokeMember" }, sources.Select(m => m.Name));
+            Assert.Equal(ReflectionSourceNames, sources.Select(m => m.Name));
             AssertRunsFrom0To100(values);
         }
 
@@ -75,7 +77,7 @@ namespace Analysis.Tests
             new TypesAnalyzer(LibraryAssembly).AnalyzeDependencies(context);
             Assert.Contains(baseNode, context.Get(LibraryAssembly.MainModule.GetType(typeof(TypesAnalyzer).FullName)).Dependencies);
 
-            Assert.Contains(context.ReflectionSources, m => m.Name == "ByActivator");
+            Assert.Equal(ReflectionSourceNames, context.ReflectionSources.Select(m => m.Name));
             AssertRunsFrom0To100(values);
         }
 
