@@ -48,8 +48,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                     // Only XmlnsDefinition attributes are used; argument 0 is the URI and argument
                     // 1 the CLR namespace, both read as strings.
                     if (customAttribute.Constructor.DeclaringType.FullName != "System.Windows.Markup.XmlnsDefinitionAttribute") continue;
-                    CustomAttributeArgument arg = customAttribute.ConstructorArguments[0];
-                    string xmlns = (string)arg.Value;
+                    string xmlns = (string)customAttribute.ConstructorArguments[0].Value;
                     var item = new Item {ClrNamespace = (string)customAttribute.ConstructorArguments[1].Value, Assembly = a};
                     List<Item> list;
                     if (!UriNamespacesDictionary.TryGetValue(xmlns, out list))
@@ -258,7 +257,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 
                     AnalyzeAttachedPropertiesDependencies(context, rootNode, element);
                 }
-                childProgress.ReportProgress((100 * (i++) / elementCount));
+                childProgress.ReportProgress(100 * i++ / elementCount);
             }
             progress.ReportProgress(100);
         }
