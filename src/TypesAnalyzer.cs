@@ -125,10 +125,8 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 
             // These filter rules must match the ones in GetReferencedTypes so that both passes see
             // the same set of top-level types.
-            var types = Enumerable.Range(0, this.Assembly.MainModule.Types.Count)
-                        .Select(i => new { I = i, T = this.Assembly.MainModule.Types[i] })
-                        .Where(i => !IsNestedType(i.T) && i.T.Module.Assembly != null && !string.IsNullOrEmpty(i.T.Namespace))
-                        .Select(i => i.T)
+            var types = this.Assembly.MainModule.Types
+                        .Where(t => !IsNestedType(t) && t.Module.Assembly != null && !string.IsNullOrEmpty(t.Namespace))
                         .ToList();
 
             // Pass one (0–25%) creates a node for every type before any linking. This lets pass
